@@ -282,7 +282,7 @@ namespace ExcelToDynamicsCRM
         private void LoadDataFromExcel(ExcelPackage currentpackage)
         {
             //Clear
-            foreach (TabPage page in tabControl.TabPages)
+            foreach (TabPage page in tabControl.TabPages.OfType<TabPage>().ToList())
             {
                 tabControl.TabPages.Remove(page);
             }
@@ -1429,7 +1429,7 @@ namespace ExcelToDynamicsCRM
                         if (test.Count == 1)
                         {
                             var url = new Uri(crmurl + "/main.aspx?etn=" + test.First().LogicalName + "&id=%7b" + test.First().Id.ToString() + "%7d&rof=false&pagetype=entityrecord");
-                            System.Diagnostics.Process.Start(url.AbsoluteUri);
+                            System.Diagnostics.Process.Start("xdg-open", url.AbsoluteUri);
                             return true;
                         }
                     }
@@ -1452,7 +1452,7 @@ namespace ExcelToDynamicsCRM
                     if (test.Count == 1)
                     {
                         var url = new Uri(crmurl + "/main.aspx?etn=" + test.First().LogicalName + "&id=%7b" + test.First().Id.ToString() + "%7d&rof=false&pagetype=entityrecord");
-                        System.Diagnostics.Process.Start(url.AbsoluteUri);
+                        System.Diagnostics.Process.Start("xdg-open", url.AbsoluteUri);
                         return true;
                     }
                 }
@@ -1852,7 +1852,7 @@ namespace ExcelToDynamicsCRM
                     var url = new Uri(dataGridView1.Rows[dataGridView1.CurrentCell.RowIndex].Cells[dataGridView1.CurrentCell.ColumnIndex].Value.ToString());
                     if (url.Scheme == Uri.UriSchemeHttp || url.Scheme == Uri.UriSchemeHttps)
                     {
-                        System.Diagnostics.Process.Start(url.AbsoluteUri);
+                        System.Diagnostics.Process.Start("xdg-open", url.AbsoluteUri);
                         inbt = true;
                     }
                 }
@@ -1909,7 +1909,7 @@ namespace ExcelToDynamicsCRM
                 var url = new Uri(dataGridView.Rows[e.RowIndex].Cells[e.ColumnIndex].Value.ToString());
                 if (url.Scheme == Uri.UriSchemeHttp || url.Scheme == Uri.UriSchemeHttps)
                 {
-                    System.Diagnostics.Process.Start(url.AbsoluteUri);
+                    System.Diagnostics.Process.Start("xdg-open", url.AbsoluteUri);
                 }
             }
             catch
