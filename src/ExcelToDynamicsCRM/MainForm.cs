@@ -336,14 +336,14 @@ namespace ExcelToDynamicsCRM
                             if (worksheet.Cells[row, col].Style != null && worksheet.Cells[row, col].Style.Numberformat != null && worksheet.Cells[row, col].Style.Numberformat.Format != null)
                             {
                                 // A numeric cell that has a number format may be a date. It is
-                                // shown as DateTime only when the OADate conversion and EPPlus's
-                                // DateTime reading format the same way under that format string.
+                                // shown as DateTime when its format, bracketed parts such as
+                                // [Red] aside, names a year or a day.
                                 if (worksheet.Cells[row, col].Value is double)
                                 {
                                     var newdate = DateTime.FromOADate(worksheet.Cells[row, col].GetValue<double>());
                                     var dateonexcel = worksheet.Cells[row, col].GetValue<DateTime>();
                                     var format = worksheet.Cells[row, col].Style.Numberformat.Format;
-                                    if (newdate.ToString(format) == dateonexcel.ToString(format))
+                                    if (System.Text.RegularExpressions.Regex.IsMatch(System.Text.RegularExpressions.Regex.Replace(format, @"\[[^\]]*\]", ""), "[yYdD]"))
                                     {
                                         rowdata[col - 1] = dateonexcel;
                                     }
@@ -892,11 +892,16 @@ namespace ExcelToDynamicsCRM
                                     row[indexcolumn] = ownEntitie.GetAttributeValue<EntityReference>(currentAttributemetadata.LogicalName).Id;
                                 }
                                 // Export Picklist as value
-                                if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Picklist ||
-                                currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Boolean)
+                                if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Picklist)
                                 {
                                     row[indexcolumn] = lbhelp.GetValueofOptionorPicklistInDefaultlanguage(CurrentEntityMetaData.LogicalName, currentAttributemetadata.LogicalName,
                                         ownEntitie.GetAttributeValue<OptionSetValue>(currentAttributemetadata.LogicalName).Value);
+                                }
+                                // Export Boolean as the label of its option: the record holds a bool
+                                if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Boolean)
+                                {
+                                    var booleanOptions = ((BooleanAttributeMetadata)currentAttributemetadata).OptionSet;
+                                    row[indexcolumn] = (ownEntitie.GetAttributeValue<bool>(currentAttributemetadata.LogicalName) ? booleanOptions.TrueOption : booleanOptions.FalseOption).Label.UserLocalizedLabel.Label;
                                 }
                                 if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.DateTime)
                                 {
@@ -1676,10 +1681,10 @@ namespace ExcelToDynamicsCRM
                 //Create Column
                 foreach (DataGridViewColumn currentcell in CurrentdataGridView.Columns)
                 {
-                    // The type of each column is taken from the first row's value. A later row
-                    // holding a different non-null type can fail when the row is added.
-                    var firstValue = CurrentdataGridView.Rows[0].Cells[currentcell.Index].Value;
-                    dtbackup.Columns.Add(currentcell.Name, firstValue != null ? firstValue.GetType() : typeof(object));
+                    // The type of each column is the one type that its values share, such as
+                    // DateTime; a column of mixed types, such as links and errors, holds objects.
+                    var valueTypes = CurrentdataGridView.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[currentcell.Index].Value).Where(v => v != null).Select(v => v.GetType()).Distinct().ToList();
+                    dtbackup.Columns.Add(currentcell.Name, valueTypes.Count == 1 ? valueTypes[0] : typeof(object));
                 }
                 //Create Rows
                 var rowdata = new object[dtbackup.Columns.Count];

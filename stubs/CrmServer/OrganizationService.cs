@@ -131,7 +131,14 @@ namespace CrmServer
         {
             foreach (var attribute in changes.Attributes)
             {
-                AttributeOf(changes.LogicalName, attribute.Key);
+                var maxLength = (int?)AttributeOf(changes.LogicalName, attribute.Key).Attribute("maxlength");
+                if (maxLength != null && attribute.Value is string && ((string)attribute.Value).Length > maxLength)
+                {
+                    throw Fault("The length of the '" + attribute.Key + "' attribute of the '" + changes.LogicalName + "' entity exceeded the maximum allowed length of '" + maxLength + "'.");
+                }
+            }
+            foreach (var attribute in changes.Attributes)
+            {
                 record[attribute.Key] = attribute.Value;
             }
         }

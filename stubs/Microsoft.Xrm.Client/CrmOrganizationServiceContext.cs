@@ -37,6 +37,16 @@ namespace Microsoft.Xrm.Client
             UpdateObject(entity);
         }
 
+        /// <summary>
+        /// Once SaveChanges has sent the queue, the context forgets it, so that a change that
+        /// failed is not sent again with the next ones.
+        /// </summary>
+        protected override void OnSaveChanges(SaveChangesResultCollection results)
+        {
+            base.OnSaveChanges(results);
+            ClearChanges();
+        }
+
         public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet)
         {
             return service.Retrieve(entityName, id, columnSet);
