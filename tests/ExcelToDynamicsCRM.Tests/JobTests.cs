@@ -3,7 +3,6 @@ using System.Configuration;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using CRMHelpers;
 using McTools.Xrm.Connection;
@@ -224,10 +223,7 @@ namespace ExcelToDynamicsCRM.Tests
         [Fact]
         public void OpenInCRM_OpensALinkTheRecordOfTheKeyOrOfALookup()
         {
-            var opened = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
-            var browser = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sh");
-            File.WriteAllText(browser, "#!/bin/sh\necho \"$1\" >> " + opened + "\n");
-            Environment.SetEnvironmentVariable("BROWSER", "/bin/sh " + browser);
+            var opened = CaptureBrowser();
             using (var app = new TestApp())
             {
                 app.Load(Workbook(Sheet("account", new object[] { "Account Number", "Primary Contact", "Website" },
@@ -238,17 +234,14 @@ namespace ExcelToDynamicsCRM.Tests
                     grid.ClearSelection();
                     grid.CurrentCell = grid.Rows[0].Cells[column];
                     Menu(app, grid, "Open In CRM");
-                    for (var wait = 0; wait < 100 && (!File.Exists(opened) || File.ReadAllLines(opened).Length <= column); wait++)
-                    {
-                        Thread.Sleep(100);
-                    }
+                    Opened(opened, column + 1);
                 }
                 Assert.Equal(new[]
                 {
                     "http://localhost:5555/main.aspx?etn=account&id=%7b" + Fabrikam + "%7d&rof=false&pagetype=entityrecord",
                     "http://localhost:5555/main.aspx?etn=contact&id=%7b" + MariaGarcia + "%7d&rof=false&pagetype=entityrecord",
                     "https://www.example.com/"
-                }, File.ReadAllLines(opened));
+                }, Opened(opened, 3));
             }
         }
 
@@ -277,6 +270,10 @@ namespace ExcelToDynamicsCRM.Tests
                 Assert.Equal(2, candidateGrid.Rows.Count);
                 Assert.Equal(new object[] { JohnSmithOfFabrikam, "John Smith", "contact", "Active", new DateTime(2024, 2, 21, 9, 0, 0, DateTimeKind.Utc) },
                     candidateGrid.Rows[1].Cells.Cast<DataGridViewCell>().Take(5).Select(c => c.Value));
+                var opened = CaptureBrowser();
+                typeof(SearchForm).GetMethod("dataGridView_CellContentClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(candidates, new object[] { candidateGrid, new DataGridViewCellEventArgs(5, 1) });
+                Assert.Equal(new[] { "http://localhost:5555/main.aspx?etn=contact&id=%7B" + JohnSmithOfFabrikam + "%7D&rof=false&pagetype=entityrecord" }, Opened(opened, 1));
                 candidateGrid.CurrentCell = candidateGrid.Rows[1].Cells[1];
                 typeof(SearchForm).GetMethod("dataGridView_CellDoubleClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                     .Invoke(candidates, new object[] { candidateGrid, new DataGridViewCellEventArgs(1, 1) });

@@ -132,6 +132,30 @@ namespace ExcelToDynamicsCRM.Tests
             return file;
         }
 
+        /// <summary>
+        /// Points BROWSER, which xdg-open calls, at a script that writes each URL it gets to a file.
+        /// </summary>
+        public static string CaptureBrowser()
+        {
+            var opened = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            var browser = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sh");
+            File.WriteAllText(browser, "#!/bin/sh\necho \"$1\" >> " + opened + "\n");
+            Environment.SetEnvironmentVariable("BROWSER", "/bin/sh " + browser);
+            return opened;
+        }
+
+        /// <summary>
+        /// The URLs opened so far, once there are as many as expected or after ten seconds.
+        /// </summary>
+        public static string[] Opened(string file, int expected)
+        {
+            for (var wait = 0; wait < 100 && (!File.Exists(file) || File.ReadAllLines(file).Length < expected); wait++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
+        }
+
         public static KeyValuePair<string, object[][]> Sheet(string name, params object[][] rows)
         {
             return new KeyValuePair<string, object[][]>(name, rows);
