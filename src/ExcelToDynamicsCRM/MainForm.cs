@@ -340,7 +340,6 @@ namespace ExcelToDynamicsCRM
                                 // [Red] aside, names a year or a day.
                                 if (worksheet.Cells[row, col].Value is double)
                                 {
-                                    var newdate = DateTime.FromOADate(worksheet.Cells[row, col].GetValue<double>());
                                     var dateonexcel = worksheet.Cells[row, col].GetValue<DateTime>();
                                     var format = worksheet.Cells[row, col].Style.Numberformat.Format;
                                     if (System.Text.RegularExpressions.Regex.IsMatch(System.Text.RegularExpressions.Regex.Replace(format, @"\[[^\]]*\]", ""), "[yYdD]"))
