@@ -255,10 +255,7 @@ namespace CRMHelpers
                 EntityLogicalName = entityLogicalname,
                 LogicalName = fieldName
             });
-            // The cast is to StatusAttributeMetadata even though the method name says State. An
-            // attribute whose metadata is of any other type makes the cast throw
-            // InvalidCastException.
-            StatusAttributeMetadata picklistMetadata = (StatusAttributeMetadata)attributeResponse.AttributeMetadata;
+            StateAttributeMetadata picklistMetadata = (StateAttributeMetadata)attributeResponse.AttributeMetadata;
             return GetValueofOption(picklistMetadata.OptionSet.Options, value);
         }
 

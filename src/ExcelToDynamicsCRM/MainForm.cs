@@ -309,6 +309,7 @@ namespace ExcelToDynamicsCRM
 
                 //Menu
                 dataGridView.CellMouseDown += new DataGridViewCellMouseEventHandler(dataGridView_CellRightClick);
+                dataGridView.CellContentClick += new DataGridViewCellEventHandler(dataGridView_CellContentClick);
                 dataGridView.ContextMenuStrip = this.contextMenuStrip1;
 
                 //key
@@ -605,10 +606,7 @@ namespace ExcelToDynamicsCRM
                             {
                                 try
                                 {
-                                    // An unboxing cast needs the exact boxed type, so a double
-                                    // from the sheet is rejected here even though it holds a
-                                    // number.
-                                    var currentvalue = (Decimal)currentValue;
+                                    var currentvalue = Convert.ToDecimal(currentValue);
                                 }
                                 catch
                                 {
@@ -636,9 +634,7 @@ namespace ExcelToDynamicsCRM
                             {
                                 try
                                 {
-                                    // The same unboxing rule applies: only a boxed Int64 passes,
-                                    // so an Excel double or an int fails.
-                                    var currentvalue = (Int64)currentValue;
+                                    var currentvalue = Convert.ToInt64(currentValue);
                                 }
                                 catch
                                 {
@@ -732,9 +728,8 @@ namespace ExcelToDynamicsCRM
             }
 
             // The backup is written next to the loaded workbook, with a timestamp suffix so that
-            // each update run keeps its own file. Replace only changes a lowercase ".xlsx" in the
-            // path.
-            var NewPathFile = Filename.Replace(".xlsx", "Backup" + DateTime.Now.ToString("yyyy-MM-dd_HHmmss") + ".xlsx");
+            // each update run keeps its own file.
+            var NewPathFile = System.IO.Path.ChangeExtension(Filename, null) + "Backup" + DateTime.Now.ToString("yyyy-MM-dd_HHmmss") + ".xlsx";
 
             // Save excelfile
             var fi = new System.IO.FileInfo(NewPathFile);
@@ -909,7 +904,7 @@ namespace ExcelToDynamicsCRM
                                 if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Money ||
                                 currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Decimal)
                                 {
-                                    row[indexcolumn] = ownEntitie.GetAttributeValue<Decimal>(currentAttributemetadata.LogicalName);
+                                    row[indexcolumn] = currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Money ? ownEntitie.GetAttributeValue<Money>(currentAttributemetadata.LogicalName).Value : ownEntitie.GetAttributeValue<Decimal>(currentAttributemetadata.LogicalName);
                                 }
                                 if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Double)
                                 {
@@ -918,7 +913,7 @@ namespace ExcelToDynamicsCRM
                                 if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Integer ||
                                 currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.BigInt)
                                 {
-                                    row[indexcolumn] = ownEntitie.GetAttributeValue<Int64>(currentAttributemetadata.LogicalName);
+                                    row[indexcolumn] = currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Integer ? ownEntitie.GetAttributeValue<int>(currentAttributemetadata.LogicalName) : ownEntitie.GetAttributeValue<Int64>(currentAttributemetadata.LogicalName);
                                 }
                                 if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.String ||
                                 currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Memo)
@@ -1133,14 +1128,14 @@ namespace ExcelToDynamicsCRM
                                     {
                                         var relatedObject = new List<Entity>();
                                         //Hashtable
-                                        if (RelatedEntityhashtable.ContainsKey((string)currentValue))
+                                        if (RelatedEntityhashtable.ContainsKey(currentValue.ToString()))
                                         {
-                                            relatedObject = (List<Entity>)RelatedEntityhashtable[(string)currentValue];
+                                            relatedObject = (List<Entity>)RelatedEntityhashtable[currentValue.ToString()];
                                         }
                                         else
                                         {
                                             var relatedObjectwithalldata = new List<Entity>();
-                                            relatedObject = ethelp.getRelatedObject(CurrentEntityMetaData, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, (string)currentValue);
+                                            relatedObject = ethelp.getRelatedObject(CurrentEntityMetaData, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, currentValue.ToString());
                                             if (relatedObject.Count > 0)
                                             {
                                                 foreach (var entity in relatedObject)
@@ -1154,7 +1149,7 @@ namespace ExcelToDynamicsCRM
                                                 }
                                             }
                                             relatedObject = relatedObjectwithalldata;
-                                            RelatedEntityhashtable.Add((string)currentValue, relatedObject);
+                                            RelatedEntityhashtable.Add(currentValue.ToString(), relatedObject);
                                         }
                                         // Assign record
                                         if (CurrentCrmEntity.Id == new Guid())
@@ -1184,14 +1179,14 @@ namespace ExcelToDynamicsCRM
                                         var relatedObject = new List<Entity>();
 
                                         // Hashtable
-                                        if (RelatedEntityhashtable.ContainsKey((string)currentValue))
+                                        if (RelatedEntityhashtable.ContainsKey(currentValue.ToString()))
                                         {
-                                            relatedObject = (List<Entity>)RelatedEntityhashtable[(string)currentValue];
+                                            relatedObject = (List<Entity>)RelatedEntityhashtable[currentValue.ToString()];
                                         }
                                         else
                                         {
-                                            relatedObject = ethelp.getRelatedObject(CurrentEntityMetaData, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, (string)currentValue);
-                                            RelatedEntityhashtable.Add((string)currentValue, relatedObject);
+                                            relatedObject = ethelp.getRelatedObject(CurrentEntityMetaData, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, currentValue.ToString());
+                                            RelatedEntityhashtable.Add(currentValue.ToString(), relatedObject);
                                         }
                                         if (relatedObject.Count >= 1)
                                         {
@@ -1239,8 +1234,8 @@ namespace ExcelToDynamicsCRM
                                     {
                                         try
                                         {
-                                            var currentvalue = (decimal)currentValue;
-                                            CurrentCrmEntity.SetAttributeValue(currentAttributemetadata.LogicalName, currentvalue);
+                                            var currentvalue = Convert.ToDecimal(currentValue);
+                                            CurrentCrmEntity.SetAttributeValue(currentAttributemetadata.LogicalName, currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Money ? (object)new Money(currentvalue) : currentvalue);
                                         }
                                         catch
                                         { }
@@ -1264,8 +1259,8 @@ namespace ExcelToDynamicsCRM
                                     {
                                         try
                                         {
-                                            var currentvalue = (Int64)currentValue;
-                                            CurrentCrmEntity.SetAttributeValue(currentAttributemetadata.LogicalName, currentvalue);
+                                            var currentvalue = Convert.ToInt64(currentValue);
+                                            CurrentCrmEntity.SetAttributeValue(currentAttributemetadata.LogicalName, currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Integer ? (object)Convert.ToInt32(currentvalue) : currentvalue);
                                         }
                                         catch
                                         { }
@@ -1433,7 +1428,7 @@ namespace ExcelToDynamicsCRM
                         if (test.Count == 1)
                         {
                             var url = new Uri(crmurl + "/main.aspx?etn=" + test.First().LogicalName + "&id=%7b" + test.First().Id.ToString() + "%7d&rof=false&pagetype=entityrecord");
-                            System.Diagnostics.Process.Start("xdg-open", url.AbsoluteUri);
+                            OpenLink(url.AbsoluteUri);
                             return true;
                         }
                     }
@@ -1456,7 +1451,7 @@ namespace ExcelToDynamicsCRM
                     if (test.Count == 1)
                     {
                         var url = new Uri(crmurl + "/main.aspx?etn=" + test.First().LogicalName + "&id=%7b" + test.First().Id.ToString() + "%7d&rof=false&pagetype=entityrecord");
-                        System.Diagnostics.Process.Start("xdg-open", url.AbsoluteUri);
+                        OpenLink(url.AbsoluteUri);
                         return true;
                     }
                 }
@@ -1856,7 +1851,7 @@ namespace ExcelToDynamicsCRM
                     var url = new Uri(dataGridView1.Rows[dataGridView1.CurrentCell.RowIndex].Cells[dataGridView1.CurrentCell.ColumnIndex].Value.ToString());
                     if (url.Scheme == Uri.UriSchemeHttp || url.Scheme == Uri.UriSchemeHttps)
                     {
-                        System.Diagnostics.Process.Start("xdg-open", url.AbsoluteUri);
+                        OpenLink(url.AbsoluteUri);
                         inbt = true;
                     }
                 }
@@ -1905,6 +1900,20 @@ namespace ExcelToDynamicsCRM
             // click gives index -1.
             dataGridView.CurrentCell = dataGridView.Rows[e.RowIndex].Cells[e.ColumnIndex];
         }
+        /// <summary>
+        /// Opens a URL in the browser: through xdg-open where Mono runs on Unix, as the shell opens it elsewhere.
+        /// </summary>
+        internal static void OpenLink(string url)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                System.Diagnostics.Process.Start("xdg-open", url);
+            }
+            else
+            {
+                System.Diagnostics.Process.Start(url);
+            }
+        }
         private void dataGridView_CellContentClick(object sender, DataGridViewCellEventArgs e)
         {
             var dataGridView = (DataGridView)(sender as Control);
@@ -1913,7 +1922,7 @@ namespace ExcelToDynamicsCRM
                 var url = new Uri(dataGridView.Rows[e.RowIndex].Cells[e.ColumnIndex].Value.ToString());
                 if (url.Scheme == Uri.UriSchemeHttp || url.Scheme == Uri.UriSchemeHttps)
                 {
-                    System.Diagnostics.Process.Start("xdg-open", url.AbsoluteUri);
+                    OpenLink(url.AbsoluteUri);
                 }
             }
             catch

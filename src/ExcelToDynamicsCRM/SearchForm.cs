@@ -240,7 +240,7 @@ namespace ExcelToDynamicsCRM
                 // as a URI opens in the browser; for other cells the constructor throws and the
                 // empty catch leaves the click without effect.
                 System.Uri uri = new System.Uri(dgv.Rows[e.RowIndex].Cells[e.ColumnIndex].Value.ToString());
-                Process.Start("xdg-open", uri.AbsoluteUri);
+                MainForm.OpenLink(uri.AbsoluteUri);
 
             }
             catch

@@ -127,10 +127,30 @@ namespace CrmServer
             return record;
         }
 
+        /// <summary>
+        /// The type of value that each kind of attribute takes.
+        /// </summary>
+        private static readonly Dictionary<AttributeTypeCode, Type> ValueTypes = new Dictionary<AttributeTypeCode, Type>
+        {
+            { AttributeTypeCode.String, typeof(string) }, { AttributeTypeCode.Memo, typeof(string) },
+            { AttributeTypeCode.Integer, typeof(int) }, { AttributeTypeCode.BigInt, typeof(long) },
+            { AttributeTypeCode.Decimal, typeof(decimal) }, { AttributeTypeCode.Money, typeof(Money) },
+            { AttributeTypeCode.Double, typeof(double) }, { AttributeTypeCode.DateTime, typeof(DateTime) },
+            { AttributeTypeCode.Boolean, typeof(bool) }, { AttributeTypeCode.Uniqueidentifier, typeof(Guid) },
+            { AttributeTypeCode.Picklist, typeof(OptionSetValue) }, { AttributeTypeCode.State, typeof(OptionSetValue) },
+            { AttributeTypeCode.Status, typeof(OptionSetValue) }, { AttributeTypeCode.Lookup, typeof(EntityReference) },
+            { AttributeTypeCode.Customer, typeof(EntityReference) }, { AttributeTypeCode.Owner, typeof(EntityReference) }
+        };
+
         private void Merge(Entity record, Entity changes)
         {
             foreach (var attribute in changes.Attributes)
             {
+                Type valueType;
+                if (attribute.Value != null && ValueTypes.TryGetValue(TypeOf(AttributeOf(changes.LogicalName, attribute.Key)), out valueType) && attribute.Value.GetType() != valueType)
+                {
+                    throw Fault("Incorrect attribute value type " + attribute.Value.GetType() + " for the '" + attribute.Key + "' attribute, which takes " + valueType + ".");
+                }
                 var maxLength = (int?)AttributeOf(changes.LogicalName, attribute.Key).Attribute("maxlength");
                 if (maxLength != null && attribute.Value is string && ((string)attribute.Value).Length > maxLength)
                 {

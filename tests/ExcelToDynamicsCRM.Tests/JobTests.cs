@@ -242,6 +242,9 @@ namespace ExcelToDynamicsCRM.Tests
                     "http://localhost:5555/main.aspx?etn=contact&id=%7b" + MariaGarcia + "%7d&rof=false&pagetype=entityrecord",
                     "https://www.example.com/"
                 }, Opened(opened, 3));
+                typeof(DataGridView).GetMethod("OnCellContentClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(grid, new object[] { new DataGridViewCellEventArgs(2, 0) });
+                Assert.Equal(new[] { "https://www.example.com/", "https://www.example.com/" }, Opened(opened, 4).Skip(2));
             }
         }
 
@@ -281,6 +284,8 @@ namespace ExcelToDynamicsCRM.Tests
 
                 app.Call("AnalyseTabs");
                 Assert.True(app.Get<ToolStripLabel>("UpdateCRMDataLabel").Enabled);
+                Assert.True((bool)app.Call("SaveDataGridToCRM", "account", grid));
+                Assert.Equal(JohnSmithOfFabrikam, app.Service.Retrieve("account", Fabrikam, new Microsoft.Xrm.Sdk.Query.ColumnSet(true)).GetAttributeValue<EntityReference>("primarycontactid").Id);
             }
         }
 

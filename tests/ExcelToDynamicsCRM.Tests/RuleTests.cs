@@ -74,9 +74,9 @@ namespace ExcelToDynamicsCRM.Tests
             using (var app = new TestApp())
             {
                 app.Load(Workbook(Sheet("account",
-                    new object[] { "Account Number", "Account Name", "Industry", "Do not allow Emails", "Status Reason", "Last Date Included in Campaign", "Exchange Rate", "Number of Employees", "Address 1: Latitude", "Process", "Primary Contact", "Owner" },
-                    new object[] { "F-001", "Fabrikam", "Consulting", "Allow", "Active", new DateTime(2025, 3, 1), null, null, 47.6, Guid.NewGuid().ToString(), "Maria Garcia", "Sales Team" },
-                    new object[] { "A-001", 42.0, "Farming", "Maybe", "Gone", "soon", "high", "many", "north", "not an id", "John Smith", "Nobody" })));
+                    new object[] { "Account Number", "Account Name", "Industry", "Do not allow Emails", "Status Reason", "Last Date Included in Campaign", "Exchange Rate", "Number of Employees", "Address 1: Latitude", "Process", "Primary Contact", "Owner", "Annual Revenue" },
+                    new object[] { "F-001", "Fabrikam", "Consulting", "Allow", "Active", new DateTime(2025, 3, 1), 1.5, 250.0, 47.6, Guid.NewGuid().ToString(), "Maria Garcia", "Sales Team", 1000000.0 },
+                    new object[] { "A-001", 42.0, "Farming", "Maybe", "Gone", "soon", "high", "many", "north", "not an id", "John Smith", "Nobody", "lots" })));
 
                 var grid = app.Grid("account");
                 Assert.All(grid.Rows[0].Cells.Cast<DataGridViewCell>(), c => Assert.NotEqual(Color.Red, c.Style.BackColor));
@@ -163,25 +163,37 @@ namespace ExcelToDynamicsCRM.Tests
         }
 
         [Fact]
-        public void TheBackup_HoldsTheMatchedRecordsValuesOfEveryKind()
+        public void TheBackup_HoldsTheMatchedRecordsValuesOfEveryKind_BesideAnUpperCaseWorkbook_AndNumbersAreSavedInTheirFieldsTypes()
         {
             using (var app = new TestApp())
             {
-                var file = Workbook(Sheet("account",
-                    new object[] { "Account Number", "Industry", "Do not allow Emails", "Status Reason", "Owner", "Created On" },
-                    new object[] { "C-002", "Accounting", "Allow", "Inactive", "Sales Team", null }));
-                app.Load(file);
+                var file = Path.ChangeExtension(Workbook(Sheet("account",
+                    new object[] { "Account Number", "Industry", "Do not allow Emails", "Status Reason", "Owner", "Created On", "Number of Employees", "Exchange Rate", "Annual Revenue" },
+                    new object[] { "C-002", "Accounting", "Allow", "Inactive", "Sales Team", null, 250.0, 1.5, 1000000.0 })), null);
+                File.Move(file + ".xlsx", file + ".XLSX");
+                app.Load(file + ".XLSX");
                 app.Call("BackupTabs");
 
                 using (var package = new ExcelPackage(new FileInfo(Directory.GetFiles(Path.GetDirectoryName(file), "ImportBackup*.xlsx").Single())))
                 {
                     var sheet = package.Workbook.Worksheets["account"];
-                    Assert.Equal(new[] { "accountid", "accountnumber", "industrycode", "donotemail", "statuscode", "ownerid", "createdon" },
-                        Enumerable.Range(1, 7).Select(c => sheet.Cells[1, c].Text));
+                    Assert.Equal(new[] { "accountid", "accountnumber", "industrycode", "donotemail", "statuscode", "ownerid", "createdon", "numberofemployees", "exchangerate", "revenue" },
+                        Enumerable.Range(1, 10).Select(c => sheet.Cells[1, c].Text));
                     Assert.Equal(new object[] { ContosoWithoutEmails.ToString(), "C-002", "Consulting", "Do Not Allow", "Active", "5e000000-0000-0000-0000-000000000002" },
                         Enumerable.Range(1, 6).Select(c => sheet.Cells[2, c].Value));
                     Assert.Equal(new DateTime(2024, 2, 20, 9, 0, 0), sheet.Cells[2, 7].GetValue<DateTime>());
+                    Assert.Equal(new[] { 120m, 1.25m, 500000m }, Enumerable.Range(8, 3).Select(c => sheet.Cells[2, c].GetValue<decimal>()));
                 }
+                using (var package = new ExcelPackage(new FileInfo(file + ".XLSX")))
+                {
+                    Assert.Equal("Account Number", package.Workbook.Worksheets["account"].Cells[1, 1].Text);
+                }
+
+                Assert.True((bool)app.Call("SaveDataGridToCRM", "account", app.Grid("account")));
+                var saved = app.Service.Retrieve("account", ContosoWithoutEmails, new ColumnSet(true));
+                Assert.Equal(250, saved["numberofemployees"]);
+                Assert.Equal(1.5m, saved["exchangerate"]);
+                Assert.Equal(1000000m, saved.GetAttributeValue<Money>("revenue").Value);
             }
         }
     }
@@ -204,7 +216,7 @@ namespace ExcelToDynamicsCRM.Tests
                 Assert.Equal(-1, labels.GetValueofBooleanLabelinUserorDefaultLanguage(donotemail, "allow"));
                 Assert.Equal(2, labels.GetValueofStatusLabelinUserorDefaultLanguage("account", "statuscode", "Inactive"));
                 Assert.Equal("", labels.GetValueofStatusInDefaultLanguage("account", "statuscode", 9));
-                Assert.Equal("Active", labels.GetValueofState("account", "statuscode", 1));
+                Assert.Equal("Inactive", labels.GetValueofState("account", "statecode", 1));
             }
         }
     }
