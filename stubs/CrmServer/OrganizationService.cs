@@ -146,12 +146,13 @@ namespace CrmServer
         {
             foreach (var attribute in changes.Attributes)
             {
+                var definition = AttributeOf(changes.LogicalName, attribute.Key);
                 Type valueType;
-                if (attribute.Value != null && ValueTypes.TryGetValue(TypeOf(AttributeOf(changes.LogicalName, attribute.Key)), out valueType) && attribute.Value.GetType() != valueType)
+                if (attribute.Value != null && ValueTypes.TryGetValue(TypeOf(definition), out valueType) && attribute.Value.GetType() != valueType)
                 {
                     throw Fault("Incorrect attribute value type " + attribute.Value.GetType() + " for the '" + attribute.Key + "' attribute, which takes " + valueType + ".");
                 }
-                var maxLength = (int?)AttributeOf(changes.LogicalName, attribute.Key).Attribute("maxlength");
+                var maxLength = (int?)definition.Attribute("maxlength");
                 if (maxLength != null && attribute.Value is string && ((string)attribute.Value).Length > maxLength)
                 {
                     throw Fault("The length of the '" + attribute.Key + "' attribute of the '" + changes.LogicalName + "' entity exceeded the maximum allowed length of '" + maxLength + "'.");
