@@ -1793,7 +1793,8 @@ namespace ExcelToDynamicsCRM
                         ws.Text = "Analyse of your excel file, please wait. This operation can take 5 minutes.";
                         ws.Start();
                         // Open the file
-                        pck = new ExcelPackage(openFileDialog.OpenFile());
+                        using (Stream stream = openFileDialog.OpenFile())
+                            pck = new ExcelPackage(stream);
 
                         // Load HashTable
                         DebugLog("LoadHashtable");
