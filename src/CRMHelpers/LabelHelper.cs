@@ -95,9 +95,8 @@ namespace CRMHelpers
                 // When the current language has no label, the English (1033) label is copied in
                 // under the current language code, so the next lookup finds it directly. This
                 // changes the collection passed in, which is the one held by the metadata. If
-                // there is no 1033 label either, FirstOrDefault returns null and reading .Label
-                // throws.
-                retlabel = new LocalizedLabel(listelabel.FirstOrDefault(l => l.LanguageCode == _defaultLanguage).Label, CurrentLanguageCode);
+                // there is no 1033 label either, the label copied in is null.
+                retlabel = new LocalizedLabel(listelabel.FirstOrDefault(l => l.LanguageCode == _defaultLanguage)?.Label, CurrentLanguageCode);
                 listelabel.Add(retlabel);
             }
             return listelabel;
@@ -111,10 +110,10 @@ namespace CRMHelpers
 
                 // Every option is checked, so if values repeat, the last match's 1033 label is
                 // kept. An empty string means no option had this value. A match with no 1033 label
-                // throws.
+                // gives null.
                 if (om.Value == value)
                 {
-                    ret = om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage).Label;
+                    ret = om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage)?.Label;
                 }
             }
             return ret;
@@ -140,7 +139,7 @@ namespace CRMHelpers
                     val = om.Value.Value;
                     break;
                 }
-                else if (_value.Equals(om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage).Label))
+                else if (_value.Equals(om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage)?.Label))
                 {
                     val = om.Value.Value;
                     break;
@@ -161,7 +160,7 @@ namespace CRMHelpers
                     val = om.Value.Value;
                     break;
                 }
-                else if (_value.Equals(om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage).Label))
+                else if (_value.Equals(om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage)?.Label))
                 {
                     val = om.Value.Value;
                     break;
@@ -188,7 +187,7 @@ namespace CRMHelpers
                 {
                     val = om.Value.Value;
                 }
-                else if (_value.Equals(om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage).Label))
+                else if (_value.Equals(om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage)?.Label))
                 {
                     val = om.Value.Value;
                 }
@@ -214,7 +213,7 @@ namespace CRMHelpers
                 {
                     val = om.Value.Value;
                 }
-                else if (_value.Equals(om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage).Label))
+                else if (_value.Equals(om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage)?.Label))
                 {
                     val = om.Value.Value;
                 }
@@ -224,7 +223,7 @@ namespace CRMHelpers
 
         public int GetValueofStateLabelinUserorDefaultLanguage(string _entityLogicalName, string _columnname, string _value)
         {
-            int val = 0;
+            int val = -1;
             RetrieveAttributeResponse attributeResponse = (RetrieveAttributeResponse)CrmContext.Execute(
                 new RetrieveAttributeRequest
                 {
@@ -232,15 +231,15 @@ namespace CRMHelpers
                     LogicalName = _columnname
                 });
             StateAttributeMetadata stateMetadata = (StateAttributeMetadata)attributeResponse.AttributeMetadata;
-            // The last matching state option wins. State values often start at 0, so a result of 0
-            // may also mean that no label matched.
+            // The last matching state option wins. -1 means that no label matched: state values
+            // start at 0, which is a real state.
             foreach (OptionMetadata om in stateMetadata.OptionSet.Options)
             {
                 if (om.Label.UserLocalizedLabel != null && _value.Equals(om.Label.UserLocalizedLabel.Label))
                 {
                     val = om.Value.Value;
                 }
-                else if (_value.Equals(om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage).Label))
+                else if (_value.Equals(om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage)?.Label))
                 {
                     val = om.Value.Value;
                 }
@@ -307,7 +306,7 @@ namespace CRMHelpers
                     // language code.
                     if (om.Label.LocalizedLabels.Count(l => l.LanguageCode == CurrentLanguageCode) == 0)
                     {
-                        Labeltmp = new LocalizedLabel(om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage).Label, CurrentLanguageCode);
+                        Labeltmp = new LocalizedLabel(om.Label.LocalizedLabels.FirstOrDefault(l => l.LanguageCode == _defaultLanguage)?.Label, CurrentLanguageCode);
                         ret = Labeltmp.Label;
                         om.Label.LocalizedLabels.Add(Labeltmp);
                     }

@@ -100,18 +100,26 @@ namespace ExcelToDynamicsCRM.Tests
         }
 
         [Fact]
-        public void ColumnsAreTheFieldLabelsInTheOrganizationsLanguage()
+        public void ColumnsAndOptionsAreTheLabelsInTheOrganizationsLanguage_AnOptionWithoutAnEnglishLabelIsPassedOver()
         {
             var french = XElement.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "organizations", "Sample.xml"));
             french.Elements("entity").First(e => (string)e.Attribute("name") == "organization").Element("record").SetAttributeValue("localeid", 1036);
+            var fields = french.Elements("entity").First(e => (string)e.Attribute("name") == "account").Elements("attribute").ToDictionary(a => (string)a.Attribute("name"));
+            fields["industrycode"].Element("option").SetAttributeValue("label", null);
+            fields["donotemail"].SetAttributeValue("label.1036", "Ne pas autoriser les e-mails");
+            fields["donotemail"].Elements("option").First().SetAttributeValue("label", null);
+            fields["donotemail"].Elements("option").First().SetAttributeValue("label.1036", "Ne pas autoriser");
+            fields["donotemail"].Elements("option").Last().SetAttributeValue("label.1036", "Autoriser");
             french.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "organizations", "French.xml"));
             using (var app = new TestApp("French"))
             {
-                app.Load(Workbook(Sheet("Compte", new object[] { "Nom du compte", "Secteur", "Account Number" }, new object[] { "Fabrikam", "Conseil", "F-001" })));
+                app.Load(Workbook(Sheet("Compte", new object[] { "Nom du compte", "Secteur", "Account Number", "Ne pas autoriser les e-mails" }, new object[] { "Fabrikam", "Conseil", "F-001", "Autoriser" })));
 
                 var grid = app.Grid("Compte");
                 Assert.NotEqual(Color.Red, grid.Rows[0].Cells[1].Style.BackColor);
+                Assert.NotEqual(Color.Red, grid.Rows[0].Cells[3].Style.BackColor);
                 Assert.Equal(Color.Red, grid.Columns["Account Number"].HeaderCell.Style.BackColor);
+                Assert.Equal(2, new LabelHelper(1036, app.Service).GetValueofPicklistLabelinUserorDefaultLanguage("account", "industrycode", "Conseil"));
             }
         }
     }
