@@ -1123,14 +1123,17 @@ namespace ExcelToDynamicsCRM
                                 {
 
                                     var currentValue = CurrentdataGridView.Rows[currentRow.Index].Cells[currentcell.Index].Value;
+                                    // The lookup cache is kept by column and text: the same text
+                                    // may name other records in another column.
+                                    var relatedKey = Tuple.Create(currentcell.Name, currentValue.ToString());
                                     // Analyse Lookup Type
                                     if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Owner)
                                     {
                                         var relatedObject = new List<Entity>();
                                         //Hashtable
-                                        if (RelatedEntityhashtable.ContainsKey(currentValue.ToString()))
+                                        if (RelatedEntityhashtable.ContainsKey(relatedKey))
                                         {
-                                            relatedObject = (List<Entity>)RelatedEntityhashtable[currentValue.ToString()];
+                                            relatedObject = (List<Entity>)RelatedEntityhashtable[relatedKey];
                                         }
                                         else
                                         {
@@ -1149,7 +1152,7 @@ namespace ExcelToDynamicsCRM
                                                 }
                                             }
                                             relatedObject = relatedObjectwithalldata;
-                                            RelatedEntityhashtable.Add(currentValue.ToString(), relatedObject);
+                                            RelatedEntityhashtable.Add(relatedKey, relatedObject);
                                         }
                                         // Assign record
                                         if (CurrentCrmEntity.Id == new Guid())
@@ -1179,14 +1182,14 @@ namespace ExcelToDynamicsCRM
                                         var relatedObject = new List<Entity>();
 
                                         // Hashtable
-                                        if (RelatedEntityhashtable.ContainsKey(currentValue.ToString()))
+                                        if (RelatedEntityhashtable.ContainsKey(relatedKey))
                                         {
-                                            relatedObject = (List<Entity>)RelatedEntityhashtable[currentValue.ToString()];
+                                            relatedObject = (List<Entity>)RelatedEntityhashtable[relatedKey];
                                         }
                                         else
                                         {
                                             relatedObject = ethelp.getRelatedObject(CurrentEntityMetaData, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, currentValue.ToString());
-                                            RelatedEntityhashtable.Add(currentValue.ToString(), relatedObject);
+                                            RelatedEntityhashtable.Add(relatedKey, relatedObject);
                                         }
                                         if (relatedObject.Count >= 1)
                                         {
@@ -1898,8 +1901,9 @@ namespace ExcelToDynamicsCRM
         {
             var dataGridView = (DataGridView)(sender as Control);
             // The right-clicked cell becomes current, so the context menu acts on it. A header
-            // click gives index -1.
-            dataGridView.CurrentCell = dataGridView.Rows[e.RowIndex].Cells[e.ColumnIndex];
+            // click gives index -1 and changes nothing.
+            if (e.RowIndex >= 0 && e.ColumnIndex >= 0)
+                dataGridView.CurrentCell = dataGridView.Rows[e.RowIndex].Cells[e.ColumnIndex];
         }
         /// <summary>
         /// Opens a URL in the browser: through xdg-open where Mono runs on Unix, as the shell opens it elsewhere.

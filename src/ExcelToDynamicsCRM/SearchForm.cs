@@ -158,10 +158,10 @@ namespace ExcelToDynamicsCRM
                                     dataGridView.CellContentClick += new DataGridViewCellEventHandler(dataGridView_CellContentClick);
                                     //get entities
                                       List<Entity> entity = ethelp.getRelatedObject(emd, ((Microsoft.Xrm.Sdk.Metadata.AttributeMetadata)Htb_EntityColumns_metadata[CurrentCell.OwningColumn.Name]).LogicalName, Convert.ToString(CurrentCell.Value));
-                                      // Rows are added only when more than one related record
-                                      // matches the cell text; with zero or one match the lookup
-                                      // grid keeps its headers and no rows.
-                                      if (entity.Count > 1)
+                                      // Rows are added when at least one related record matches
+                                      // the cell text; with no match the lookup grid keeps its
+                                      // headers and no rows.
+                                      if (entity.Count > 0)
                                       {
                                           // One array is reused for every record; each Rows.Add
                                           // call puts its current values into the new row's cells.
@@ -181,6 +181,8 @@ namespace ExcelToDynamicsCRM
                                               // in the default language.
                                               if (e.Contains("statecode"))
                                                   objVal[3] = lbhelp.GetValueofStateInDefaultLanguage(e.LogicalName, "statecode", e.GetAttributeValue<OptionSetValue>("statecode").Value);
+                                              else
+                                                  objVal[3] = null;
                                               objVal[4] = EntityExtensions.GetAttributeValue(e, "createdon");
 
                                               //Add row with crm link for open form
@@ -216,9 +218,9 @@ namespace ExcelToDynamicsCRM
             {
                 foreach (DataGridView dt in tp.Controls.OfType<DataGridView>())
                 {
-                    if (dt.Rows != null && dt.Rows.Count>1) {
+                    if (dt.Rows != null && dt.Rows.Count>0) {
                         // The value written back is the first column of the current row of every
-                        // grid with more than one row, not only the grid that was double-clicked.
+                        // grid that has a row, not only the grid that was double-clicked.
                         // For lookups that column holds the record's primary id; for option,
                         // yes/no and status lists it holds the displayed label.
                         CurrentCell.Value = dt.Rows[dt.CurrentRow.Index].Cells[0].Value;
@@ -253,9 +255,9 @@ namespace ExcelToDynamicsCRM
                 foreach (DataGridView dt in tp.Controls.OfType<DataGridView>())
                 {
                    //check which is selected
-                    if (dt.Rows != null && dt.Rows.Count > 1)
+                    if (dt.Rows != null && dt.Rows.Count > 0)
                     {
-                        // Same write-back as a double-click: each grid with more than one row
+                        // Same write-back as a double-click: each grid that has a row
                         // writes the first cell of its current row into the spreadsheet cell.
                         CurrentCell.Value = dt.Rows[dt.CurrentRow.Index].Cells[0].Value;
                     }

@@ -24,7 +24,7 @@ namespace ExcelToDynamicsCRM.Tests
         static readonly Guid SamTaylor = new Guid("5e000000-0000-0000-0000-000000000002");
         static readonly Guid SalesTeam = new Guid("7ea00000-0000-0000-0000-000000000001");
 
-        static readonly object[] AccountHeader = { "Account Number", "Account Name", "Industry", "Do not allow Emails", "Status Reason", "Last Date Included in Campaign", "Primary Contact", "Owner", "Process" };
+        static readonly object[] AccountHeader = { "Account Number", "Account Name", "Industry", "Do not allow Emails", "Status Reason", "Last Date Included in Campaign", "Primary Contact", "Owner", "Process", "Parent Account" };
 
         static string AccountWorkbook(params object[][] rows)
         {
@@ -112,8 +112,9 @@ namespace ExcelToDynamicsCRM.Tests
             using (var app = new TestApp())
             {
                 var process = Guid.NewGuid();
+                var mariaGarciaAccount = app.Service.Create(new Entity("account") { ["name"] = "Maria Garcia" });
                 var file = AccountWorkbook(
-                    new object[] { "F-001", "Fabrikam Ltd", "Consulting", "Do Not Allow", "Inactive", new DateTime(2025, 3, 1), "Maria Garcia", "Sam Taylor", process.ToString() },
+                    new object[] { "F-001", "Fabrikam Ltd", "Consulting", "Do Not Allow", "Inactive", new DateTime(2025, 3, 1), "Maria Garcia", "Sam Taylor", process.ToString(), "Maria Garcia" },
                     new object[] { "N-001", "Northwind", "Accounting", "Allow", "Active", null, JohnSmithOfFabrikam.ToString(), "Sales Team", null });
                 app.Load(file);
                 Assert.True(app.Get<ToolStripLabel>("UpdateCRMDataLabel").Enabled);
@@ -138,6 +139,7 @@ namespace ExcelToDynamicsCRM.Tests
                 Assert.Equal(2, updated.GetAttributeValue<OptionSetValue>("statuscode").Value);
                 Assert.Equal(new DateTime(2025, 3, 1), updated["lastusedincampaign"]);
                 Assert.Equal(MariaGarcia, updated.GetAttributeValue<EntityReference>("primarycontactid").Id);
+                Assert.Equal(new EntityReference("account", mariaGarciaAccount), updated["parentaccountid"]);
                 Assert.Equal(new EntityReference("systemuser", SamTaylor), updated["ownerid"]);
                 Assert.Equal(process, updated["processid"]);
 
@@ -217,6 +219,12 @@ namespace ExcelToDynamicsCRM.Tests
                 grid.Rows[1].Cells[0].Selected = true;
                 Menu(app, grid, "Paste");
                 Assert.Equal("Jane Roe", grid.Rows[1].Cells[0].Value);
+
+                foreach (var row in new[] { 0, -1 })
+                {
+                    app.Call("dataGridView_CellRightClick", grid, new DataGridViewCellMouseEventArgs(1, row, 0, 0, new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0)));
+                    Assert.Same(grid.Rows[0].Cells[1], grid.CurrentCell);
+                }
             }
         }
 
@@ -286,6 +294,13 @@ namespace ExcelToDynamicsCRM.Tests
                 Assert.True(app.Get<ToolStripLabel>("UpdateCRMDataLabel").Enabled);
                 Assert.True((bool)app.Call("SaveDataGridToCRM", "account", grid));
                 Assert.Equal(JohnSmithOfFabrikam, app.Service.Retrieve("account", Fabrikam, new Microsoft.Xrm.Sdk.Query.ColumnSet(true)).GetAttributeValue<EntityReference>("primarycontactid").Id);
+
+                grid.Rows[0].Cells[2].Value = "Maria Garcia";
+                Menu(app, grid, "Get Possible Values from CRM");
+                var single = Application.OpenForms.OfType<SearchForm>().Single();
+                Assert.Equal(MariaGarcia, single.Controls.OfType<TabControl>().Single().TabPages[0].Controls.OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Single().Cells[0].Value);
+                single.Controls.OfType<Button>().Single().PerformClick();
+                Assert.Equal(MariaGarcia, grid.Rows[0].Cells[2].Value);
             }
         }
 
