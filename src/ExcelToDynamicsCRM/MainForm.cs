@@ -428,16 +428,16 @@ namespace ExcelToDynamicsCRM
             var CurrentCorrespondance = (Hashtable)EntityColumnsListinExcelPackage[CurrentEntitieName];
 
             // Test if Fieldsnames is up to date
-            foreach (DataGridViewColumn currentcell in CurrentdataGridView.Columns)
+            foreach (DataGridViewColumn currentcolumn in CurrentdataGridView.Columns)
             {
                 // The two result columns added by the update step are not CRM fields and must not
                 // be flagged. Keep these names in step with SaveDataGridToCRM.
-                if (!CurrentCorrespondance.ContainsKey(currentcell.Name) && currentcell.Name != "Direct Link to entity" && currentcell.Name != "Result CRM Upsert")
+                if (!CurrentCorrespondance.ContainsKey(currentcolumn.Name) && currentcolumn.Name != "Direct Link to entity" && currentcolumn.Name != "Result CRM Upsert")
                 {
-                    currentcell.HeaderCell.Style.BackColor = Color.Red;
-                    currentcell.HeaderCell.Style.Font = new Font(CurrentdataGridView.DefaultCellStyle.Font, FontStyle.Bold);
-                    var errorMessage = "No field " + currentcell.Name + " on the object " + CurrentEntitieName + " in CRM, modify your excel file and try again";
-                    currentcell.HeaderCell.ToolTipText = errorMessage;
+                    currentcolumn.HeaderCell.Style.BackColor = Color.Red;
+                    currentcolumn.HeaderCell.Style.Font = new Font(CurrentdataGridView.DefaultCellStyle.Font, FontStyle.Bold);
+                    var errorMessage = "No field " + currentcolumn.Name + " on the object " + CurrentEntitieName + " in CRM, modify your excel file and try again";
+                    currentcolumn.HeaderCell.ToolTipText = errorMessage;
                     WriteLog(errorMessage);
                     ResultAnalyseCurrentDataGrid = false;
                 }
@@ -461,13 +461,13 @@ namespace ExcelToDynamicsCRM
                 }
             }
             // For better performance ony one request by field for the picklist fields
-            foreach (DataGridViewColumn currentcell in CurrentdataGridView.Columns)
+            foreach (DataGridViewColumn currentcolumn in CurrentdataGridView.Columns)
             {
-                DebugLog("Analyse " + currentcell.Name);
+                DebugLog("Analyse " + currentcolumn.Name);
 
-                if (CurrentCorrespondance.ContainsKey(currentcell.Name))
+                if (CurrentCorrespondance.ContainsKey(currentcolumn.Name))
                 {
-                    var currentAttributemetadata = ethelp.getAttribute(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName);
+                    var currentAttributemetadata = ethelp.getAttribute(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
                     PicklistAttributeMetadata cureentpicklist = null;
                     BooleanAttributeMetadata cureentbooleanllist = null;
                     StatusAttributeMetadata cureentstatuslist = null;
@@ -476,24 +476,24 @@ namespace ExcelToDynamicsCRM
 
                     if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Picklist)
                     {
-                        cureentpicklist = ethelp.GetPicklistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName);
+                        cureentpicklist = ethelp.GetPicklistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
                     }
                     if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Boolean)
                     {
-                        cureentbooleanllist = ethelp.GetBooleanlistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName);
+                        cureentbooleanllist = ethelp.GetBooleanlistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
                     }
                     if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Status)
                     {
-                        cureentstatuslist = ethelp.GetStatustofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName);
+                        cureentstatuslist = ethelp.GetStatustofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
                     }
 
                     // Test each row for the current column
                     foreach (DataGridViewRow currentRow in CurrentdataGridView.Rows)
                     {
-                        if (CurrentdataGridView.Rows[currentRow.Index].Cells[currentcell.Index].Value != null && !String.IsNullOrEmpty(CurrentdataGridView.Rows[currentRow.Index].Cells[currentcell.Index].Value.ToString()))
+                        if (CurrentdataGridView.Rows[currentRow.Index].Cells[currentcolumn.Index].Value != null && !String.IsNullOrEmpty(CurrentdataGridView.Rows[currentRow.Index].Cells[currentcolumn.Index].Value.ToString()))
                         {
-                            var currentValue = CurrentdataGridView.Rows[currentRow.Index].Cells[currentcell.Index].Value;
-                            var currentCell = CurrentdataGridView.Rows[currentRow.Index].Cells[currentcell.Index];
+                            var currentValue = CurrentdataGridView.Rows[currentRow.Index].Cells[currentcolumn.Index].Value;
+                            var currentCell = CurrentdataGridView.Rows[currentRow.Index].Cells[currentcolumn.Index];
                             currentCell.ToolTipText = null;
                             currentCell.Style = null;
 
@@ -516,13 +516,13 @@ namespace ExcelToDynamicsCRM
                                     else
                                     {
                                         // Analyse if a record to this value
-                                        relatedObject = ethelp.getRelatedObject(CurrentEntityMetaData, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, currentValue.ToString());
+                                        relatedObject = ethelp.getRelatedObject(CurrentEntityMetaData, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, currentValue.ToString());
                                         RelatedEntityhashtable.Add(currentValue.ToString(), relatedObject);
                                     }
 
                                     if (relatedObject.Count == 0)
                                     {
-                                        var ErrorMessage = "The value for the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't  a correct value for the entity " + CurrentEntityMetaData.LogicalName
+                                        var ErrorMessage = "The value for the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't  a correct value for the entity " + CurrentEntityMetaData.LogicalName
                                             + ". No data has been find on the lookup entities. ";
                                         ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                     }
@@ -530,7 +530,7 @@ namespace ExcelToDynamicsCRM
                                     if (relatedObject.Count > 1)
                                     {
                                         var ErrorMessage = "The value "
-                                                + " for the Column " + currentcell.Name + " on line " + currentRow.Index + " return more one records for the entity " + CurrentEntityMetaData.LogicalName
+                                                + " for the Column " + currentcolumn.Name + " on line " + currentRow.Index + " return more one records for the entity " + CurrentEntityMetaData.LogicalName
                                             + ". You can maybe use the id to match an unique record. "
                                                 + "You can select the cell and make an right to display the possible list of values. ";
                                         ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
@@ -538,7 +538,7 @@ namespace ExcelToDynamicsCRM
                                 }
                                 catch
                                 {
-                                    var ErrorMessage = "The value for the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't a correct option for this field. ";
+                                    var ErrorMessage = "The value for the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't a correct option for this field. ";
                                     ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                 }
                             }
@@ -551,14 +551,14 @@ namespace ExcelToDynamicsCRM
                                     // A zero return means no option label matched the text.
                                     if (currentlabelvalue == 0)
                                     {
-                                        var ErrorMessage = "The value for the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
+                                        var ErrorMessage = "The value for the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
                                             + "You can select the cell and make an right to display the possible list of values. ";
                                         ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                     }
                                 }
                                 catch
                                 {
-                                    var ErrorMessage = "The value for the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
+                                    var ErrorMessage = "The value for the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
                                             + "You can select the cell and make an right to display the possible list of values.";
                                     ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                 }
@@ -571,14 +571,14 @@ namespace ExcelToDynamicsCRM
                                     var currentlabelvalue = lbhelp.GetValueofBooleanLabelinUserorDefaultLanguage(cureentbooleanllist, currentValue.ToString());
                                     if (currentlabelvalue == -1)
                                     {
-                                        var ErrorMessage = "The value for the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
+                                        var ErrorMessage = "The value for the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
                                             + "You can select the cell and make an right to display the possible list of values. ";
                                         ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                     }
                                 }
                                 catch
                                 {
-                                    var ErrorMessage = "The value for the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
+                                    var ErrorMessage = "The value for the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
                                             + "You can select the cell and make an right to display the possible list of values.";
                                     ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                 }
@@ -595,7 +595,7 @@ namespace ExcelToDynamicsCRM
                                 }
                                 catch
                                 {
-                                    var ErrorMessage = "The date format  for the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't correct. ";
+                                    var ErrorMessage = "The date format  for the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't correct. ";
                                     ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                 }
                             }
@@ -610,7 +610,7 @@ namespace ExcelToDynamicsCRM
                                 }
                                 catch
                                 {
-                                    var ErrorMessage = "The decimal format the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't correct. ";
+                                    var ErrorMessage = "The decimal format the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't correct. ";
                                     ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                 }
                             }
@@ -623,7 +623,7 @@ namespace ExcelToDynamicsCRM
                                 }
                                 catch
                                 {
-                                    var ErrorMessage = "The number format the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't correct. ";
+                                    var ErrorMessage = "The number format the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't correct. ";
                                     ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                 }
                             }
@@ -638,7 +638,7 @@ namespace ExcelToDynamicsCRM
                                 }
                                 catch
                                 {
-                                    var ErrorMessage = "The number format the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't correct. ";
+                                    var ErrorMessage = "The number format the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't correct. ";
                                     ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                 }
                             }
@@ -653,7 +653,7 @@ namespace ExcelToDynamicsCRM
                                 }
                                 catch
                                 {
-                                    var ErrorMessage = "The text format the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't correct. ";
+                                    var ErrorMessage = "The text format the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't correct. ";
                                     ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                 }
                             }
@@ -665,14 +665,14 @@ namespace ExcelToDynamicsCRM
                                     var currentlabelvalue = lbhelp.GetValueofPicklistLabelinUserorDefaultLanguage(cureentstatuslist.OptionSet.Options, currentValue.ToString());
                                     if (currentlabelvalue == 0)
                                     {
-                                        var ErrorMessage = "The state value for the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
+                                        var ErrorMessage = "The state value for the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
                                             + "You can select the cell and make an right to display the possible list of values.";
                                         ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                     }
                                 }
                                 catch
                                 {
-                                    var ErrorMessage = "The state value for the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
+                                    var ErrorMessage = "The state value for the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
                                             + "You can select the cell and make an right to display the possible list of values.";
                                     ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                 }
@@ -689,7 +689,7 @@ namespace ExcelToDynamicsCRM
                                 }
                                 catch
                                 {
-                                    var ErrorMessage = "The number format the Column " + currentcell.Name + " on line " + currentRow.Index + " isn't correct. ";
+                                    var ErrorMessage = "The number format the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't correct. ";
                                     ResultAnalyseCurrentDataGrid = LogCellError(currentCell, ErrorMessage);
                                 }
                             }
@@ -763,11 +763,11 @@ namespace ExcelToDynamicsCRM
                 var ownEntities = new List<Entity>();
 
                 // Load the column to load
-                foreach (DataGridViewColumn currentcell in CurrentdataGridView.Columns)
+                foreach (DataGridViewColumn currentcolumn in CurrentdataGridView.Columns)
                 {
-                    if (CurrentCorrespondance.ContainsKey(currentcell.Name))
+                    if (CurrentCorrespondance.ContainsKey(currentcolumn.Name))
                     {
-                        CurrentqueryExpression.AddColumn(((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName);
+                        CurrentqueryExpression.AddColumn(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
                     }
                 }
 
@@ -798,59 +798,59 @@ namespace ExcelToDynamicsCRM
 
                 //Create Column
                 var currentAttributemetadatahash = new Hashtable();
-                foreach (DataGridViewColumn currentcell in CurrentdataGridView.Columns)
+                foreach (DataGridViewColumn currentcolumn in CurrentdataGridView.Columns)
                 {
-                    if (CurrentCorrespondance.ContainsKey(currentcell.Name))
+                    if (CurrentCorrespondance.ContainsKey(currentcolumn.Name))
                     {
-                        var currentAttributemetadata = ethelp.getAttribute(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName);
-                        currentAttributemetadatahash.Add(currentcell.Name, currentAttributemetadata);
+                        var currentAttributemetadata = ethelp.getAttribute(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
+                        currentAttributemetadatahash.Add(currentcolumn.Name, currentAttributemetadata);
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Lookup ||
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Customer ||
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Owner ||
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.PartyList)
                         {
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, new Guid().GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, new Guid().GetType());
                         }
                         // Export Picklist as value
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Picklist ||
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Boolean)
                         {
                             var test = "";
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, test.GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, test.GetType());
                         }
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.DateTime)
                         {
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, new DateTime().GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, new DateTime().GetType());
                         }
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Money ||
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Decimal)
                         {
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, new Decimal(0).GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, new Decimal(0).GetType());
                         }
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Double)
                         {
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, (0.00).GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, (0.00).GetType());
                         }
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Integer ||
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.BigInt)
                         {
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, ((Int64)0).GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, ((Int64)0).GetType());
                         }
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.String ||
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Memo)
                         {
                             var test = "";
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, test.GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, test.GetType());
                         }
                         // Export Status as value
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Status)
                         {
                             var test = "";
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, test.GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, test.GetType());
                         }
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Uniqueidentifier)
                         {
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, new Guid().GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, new Guid().GetType());
                         }
                     }
                 }
@@ -865,12 +865,12 @@ namespace ExcelToDynamicsCRM
                     // indexcolumn only moves forward for mapped columns, so it stays aligned with
                     // the DataTable columns added above in the same order.
                     var indexcolumn = 0;
-                    foreach (DataGridViewColumn currentcell in CurrentdataGridView.Columns)
+                    foreach (DataGridViewColumn currentcolumn in CurrentdataGridView.Columns)
                     {
-                        if (CurrentCorrespondance.ContainsKey(currentcell.Name))
+                        if (CurrentCorrespondance.ContainsKey(currentcolumn.Name))
                         {
                             indexcolumn++;
-                            var currentAttributemetadata = (AttributeMetadata)currentAttributemetadatahash[currentcell.Name];
+                            var currentAttributemetadata = (AttributeMetadata)currentAttributemetadatahash[currentcolumn.Name];
                             if (!ownEntitie.Contains(currentAttributemetadata.LogicalName))
                             {
                                 row[indexcolumn] = null;
@@ -1089,12 +1089,12 @@ namespace ExcelToDynamicsCRM
                             CurrentCrmEntity.Id = relatedids.First().Id;
                         }
                     }
-                    foreach (DataGridViewColumn currentcell in CurrentdataGridView.Columns)
+                    foreach (DataGridViewColumn currentcolumn in CurrentdataGridView.Columns)
                     {
                         // Verfif if the column is a valid field name
-                        if (CurrentCorrespondance.ContainsKey(currentcell.Name))
+                        if (CurrentCorrespondance.ContainsKey(currentcolumn.Name))
                         {
-                            var currentAttributemetadata = ethelp.getAttribute(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName);
+                            var currentAttributemetadata = ethelp.getAttribute(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
                             // Check IfValidForUpdate or Create
                             if (
                                 ((CurrentCrmEntity.Id != new Guid()) && currentAttributemetadata.IsValidForUpdate == true)
@@ -1105,27 +1105,27 @@ namespace ExcelToDynamicsCRM
                                 //Preload Value of Picklist
                                 if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Picklist)
                                 {
-                                    cureentpicklist = ethelp.GetPicklistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName);
+                                    cureentpicklist = ethelp.GetPicklistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
 
                                 }
                                 // Preload Value of Booleanfield
                                 if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Boolean)
                                 {
-                                    cureentbooleanllist = ethelp.GetBooleanlistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName);
+                                    cureentbooleanllist = ethelp.GetBooleanlistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
                                 }
                                 // Preload Status field
                                 if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Status)
                                 {
-                                    cureentstatuslist = ethelp.GetStatustofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName);
+                                    cureentstatuslist = ethelp.GetStatustofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
                                 }
                                 // test if Value not empty
-                                if (CurrentdataGridView.Rows[currentRow.Index].Cells[currentcell.Index].Value != null && !String.IsNullOrEmpty(CurrentdataGridView.Rows[currentRow.Index].Cells[currentcell.Index].Value.ToString()))
+                                if (CurrentdataGridView.Rows[currentRow.Index].Cells[currentcolumn.Index].Value != null && !String.IsNullOrEmpty(CurrentdataGridView.Rows[currentRow.Index].Cells[currentcolumn.Index].Value.ToString()))
                                 {
 
-                                    var currentValue = CurrentdataGridView.Rows[currentRow.Index].Cells[currentcell.Index].Value;
+                                    var currentValue = CurrentdataGridView.Rows[currentRow.Index].Cells[currentcolumn.Index].Value;
                                     // The lookup cache is kept by column and text: the same text
                                     // may name other records in another column.
-                                    var relatedKey = Tuple.Create(currentcell.Name, currentValue.ToString());
+                                    var relatedKey = Tuple.Create(currentcolumn.Name, currentValue.ToString());
                                     // Analyse Lookup Type
                                     if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Owner)
                                     {
@@ -1138,7 +1138,7 @@ namespace ExcelToDynamicsCRM
                                         else
                                         {
                                             var relatedObjectwithalldata = new List<Entity>();
-                                            relatedObject = ethelp.getRelatedObject(CurrentEntityMetaData, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, currentValue.ToString());
+                                            relatedObject = ethelp.getRelatedObject(CurrentEntityMetaData, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, currentValue.ToString());
                                             if (relatedObject.Count > 0)
                                             {
                                                 foreach (var entity in relatedObject)
@@ -1188,7 +1188,7 @@ namespace ExcelToDynamicsCRM
                                         }
                                         else
                                         {
-                                            relatedObject = ethelp.getRelatedObject(CurrentEntityMetaData, ((AttributeMetadata)CurrentCorrespondance[currentcell.Name]).LogicalName, currentValue.ToString());
+                                            relatedObject = ethelp.getRelatedObject(CurrentEntityMetaData, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, currentValue.ToString());
                                             RelatedEntityhashtable.Add(relatedKey, relatedObject);
                                         }
                                         if (relatedObject.Count >= 1)
@@ -1676,20 +1676,20 @@ namespace ExcelToDynamicsCRM
                 var dtbackup = new DataTable();
 
                 //Create Column
-                foreach (DataGridViewColumn currentcell in CurrentdataGridView.Columns)
+                foreach (DataGridViewColumn currentcolumn in CurrentdataGridView.Columns)
                 {
                     // The type of each column is the one type that its values share, such as
                     // DateTime; a column of mixed types, such as links and errors, holds objects.
-                    var valueTypes = CurrentdataGridView.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[currentcell.Index].Value).Where(v => v != null).Select(v => v.GetType()).Distinct().ToList();
-                    dtbackup.Columns.Add(currentcell.Name, valueTypes.Count == 1 ? valueTypes[0] : typeof(object));
+                    var valueTypes = CurrentdataGridView.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[currentcolumn.Index].Value).Where(v => v != null).Select(v => v.GetType()).Distinct().ToList();
+                    dtbackup.Columns.Add(currentcolumn.Name, valueTypes.Count == 1 ? valueTypes[0] : typeof(object));
                 }
                 //Create Rows
                 var rowdata = new object[dtbackup.Columns.Count];
                 foreach (DataGridViewRow currentRow in CurrentdataGridView.Rows)
                 {
-                    foreach (DataGridViewColumn currentcell in CurrentdataGridView.Columns)
+                    foreach (DataGridViewColumn currentcolumn in CurrentdataGridView.Columns)
                     {
-                        rowdata[currentcell.Index] = CurrentdataGridView.Rows[currentRow.Index].Cells[currentcell.Index].Value;
+                        rowdata[currentcolumn.Index] = CurrentdataGridView.Rows[currentRow.Index].Cells[currentcolumn.Index].Value;
                     }
                     dtbackup.Rows.Add(rowdata);
 
