@@ -468,23 +468,23 @@ namespace ExcelToDynamicsCRM
                 if (CurrentCorrespondance.ContainsKey(currentcolumn.Name))
                 {
                     var currentAttributemetadata = ethelp.getAttribute(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
-                    PicklistAttributeMetadata cureentpicklist = null;
-                    BooleanAttributeMetadata cureentbooleanllist = null;
-                    StatusAttributeMetadata cureentstatuslist = null;
+                    PicklistAttributeMetadata currentpicklist = null;
+                    BooleanAttributeMetadata currentbooleanlist = null;
+                    StatusAttributeMetadata currentstatuslist = null;
 
                     var RelatedEntityhashtable = new Hashtable();
 
                     if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Picklist)
                     {
-                        cureentpicklist = ethelp.GetPicklistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
+                        currentpicklist = ethelp.GetPicklistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
                     }
                     if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Boolean)
                     {
-                        cureentbooleanllist = ethelp.GetBooleanlistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
+                        currentbooleanlist = ethelp.GetBooleanlistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
                     }
                     if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Status)
                     {
-                        cureentstatuslist = ethelp.GetStatustofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
+                        currentstatuslist = ethelp.GetStatustofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
                     }
 
                     // Test each row for the current column
@@ -547,7 +547,7 @@ namespace ExcelToDynamicsCRM
                             {
                                 try
                                 {
-                                    var currentlabelvalue = lbhelp.GetValueofPicklistLabelinUserorDefaultLanguage(cureentpicklist.OptionSet.Options, currentValue.ToString());
+                                    var currentlabelvalue = lbhelp.GetValueofPicklistLabelinUserorDefaultLanguage(currentpicklist.OptionSet.Options, currentValue.ToString());
                                     // A zero return means no option label matched the text.
                                     if (currentlabelvalue == 0)
                                     {
@@ -568,7 +568,7 @@ namespace ExcelToDynamicsCRM
                             {
                                 try
                                 {
-                                    var currentlabelvalue = lbhelp.GetValueofBooleanLabelinUserorDefaultLanguage(cureentbooleanllist, currentValue.ToString());
+                                    var currentlabelvalue = lbhelp.GetValueofBooleanLabelinUserorDefaultLanguage(currentbooleanlist, currentValue.ToString());
                                     if (currentlabelvalue == -1)
                                     {
                                         var ErrorMessage = "The value for the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
@@ -662,7 +662,7 @@ namespace ExcelToDynamicsCRM
                             {
                                 try
                                 {
-                                    var currentlabelvalue = lbhelp.GetValueofPicklistLabelinUserorDefaultLanguage(cureentstatuslist.OptionSet.Options, currentValue.ToString());
+                                    var currentlabelvalue = lbhelp.GetValueofPicklistLabelinUserorDefaultLanguage(currentstatuslist.OptionSet.Options, currentValue.ToString());
                                     if (currentlabelvalue == 0)
                                     {
                                         var ErrorMessage = "The state value for the Column " + currentcolumn.Name + " on line " + currentRow.Index + " isn't a correct option for this field. "
@@ -996,7 +996,7 @@ namespace ExcelToDynamicsCRM
             WaitingBox.Start();
 
             //Save in CRM Data 
-            var resultsaveDataGrid = false;
+            var hasSaveErrors = false;
             foreach (TabPage page in tabControl.TabPages)
             {
                 foreach (DataGridView dataGridView in page.Controls.OfType<DataGridView>())
@@ -1006,14 +1006,14 @@ namespace ExcelToDynamicsCRM
                     {
                         // The flag is set when any sheet had a failed row, and that chooses the
                         // error message.
-                        resultsaveDataGrid = true;
+                        hasSaveErrors = true;
                     }
                     DebugLog("End SaveDataGrid tab: " + page.Text);
                 }
             }
             // Close info box
             WaitingBox.Stop();
-            if (resultsaveDataGrid)
+            if (hasSaveErrors)
             {
                 const string message = "Some errors has been detect during the upsert operations, please check the result." +
                                     "\nDo you want to export the result in excel?";
@@ -1047,9 +1047,9 @@ namespace ExcelToDynamicsCRM
                 var CurrentCorrespondance = (Hashtable)EntityColumnsListinExcelPackage[CurrentEntitieName];
 
                 // For better performance ony one request by field for the picklist fields
-                PicklistAttributeMetadata cureentpicklist = null;
-                BooleanAttributeMetadata cureentbooleanllist = null;
-                StatusAttributeMetadata cureentstatuslist = null;
+                PicklistAttributeMetadata currentpicklist = null;
+                BooleanAttributeMetadata currentbooleanlist = null;
+                StatusAttributeMetadata currentstatuslist = null;
                 var RelatedEntityhashtable = new Hashtable();
 
                 #region AddColumn Result and linkURL
@@ -1105,18 +1105,18 @@ namespace ExcelToDynamicsCRM
                                 //Preload Value of Picklist
                                 if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Picklist)
                                 {
-                                    cureentpicklist = ethelp.GetPicklistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
+                                    currentpicklist = ethelp.GetPicklistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
 
                                 }
                                 // Preload Value of Booleanfield
                                 if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Boolean)
                                 {
-                                    cureentbooleanllist = ethelp.GetBooleanlistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
+                                    currentbooleanlist = ethelp.GetBooleanlistofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
                                 }
                                 // Preload Status field
                                 if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Status)
                                 {
-                                    cureentstatuslist = ethelp.GetStatustofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
+                                    currentstatuslist = ethelp.GetStatustofField(CurrentEntityMetaData.LogicalName, ((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName);
                                 }
                                 // test if Value not empty
                                 if (CurrentdataGridView.Rows[currentRow.Index].Cells[currentcolumn.Index].Value != null && !String.IsNullOrEmpty(CurrentdataGridView.Rows[currentRow.Index].Cells[currentcolumn.Index].Value.ToString()))
@@ -1199,7 +1199,7 @@ namespace ExcelToDynamicsCRM
                                     // Analyse Picklistfield
                                     if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Picklist)
                                     {
-                                        var currentlabelvalue = lbhelp.GetValueofPicklistLabelinUserorDefaultLanguage(cureentpicklist.OptionSet.Options, (string)currentValue);
+                                        var currentlabelvalue = lbhelp.GetValueofPicklistLabelinUserorDefaultLanguage(currentpicklist.OptionSet.Options, (string)currentValue);
                                         // The picklist helper returns 0 when no label matches, so
                                         // 0 means "leave unset", not a valid option.
                                         if (currentlabelvalue > 0)
@@ -1210,7 +1210,7 @@ namespace ExcelToDynamicsCRM
                                     // Analyse Booleanfield
                                     if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Boolean)
                                     {
-                                        var currentlabelvalue = lbhelp.GetValueofBooleanLabelinUserorDefaultLanguage(cureentbooleanllist, (string)currentValue);
+                                        var currentlabelvalue = lbhelp.GetValueofBooleanLabelinUserorDefaultLanguage(currentbooleanlist, (string)currentValue);
                                         // The boolean helper returns -1 for no match, 1 for true
                                         // and any other value for false.
                                         if (currentlabelvalue > -1)
@@ -1285,7 +1285,7 @@ namespace ExcelToDynamicsCRM
                                     // Analyse State
                                     if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Status)
                                     {
-                                        var currentlabelvalue = lbhelp.GetValueofPicklistLabelinUserorDefaultLanguage(cureentstatuslist.OptionSet.Options, (string)currentValue);
+                                        var currentlabelvalue = lbhelp.GetValueofPicklistLabelinUserorDefaultLanguage(currentstatuslist.OptionSet.Options, (string)currentValue);
                                         if (currentlabelvalue > 0)
                                         {
                                             CurrentCrmEntity.SetAttributeValue(currentAttributemetadata.LogicalName, new OptionSetValue(currentlabelvalue));
@@ -1427,10 +1427,10 @@ namespace ExcelToDynamicsCRM
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Owner)
                     {
 
-                        var test = ethelp.getRelatedObject(CurrentEntityMetaData, ((AttributeMetadata)CurrentCorrespondance[ColumnName]).LogicalName, CellValue);
-                        if (test.Count == 1)
+                        var relatedObjects = ethelp.getRelatedObject(CurrentEntityMetaData, currentAttributemetadata.LogicalName, CellValue);
+                        if (relatedObjects.Count == 1)
                         {
-                            var url = new Uri(crmurl + "/main.aspx?etn=" + test.First().LogicalName + "&id=%7b" + test.First().Id.ToString() + "%7d&rof=false&pagetype=entityrecord");
+                            var url = new Uri(crmurl + "/main.aspx?etn=" + relatedObjects.First().LogicalName + "&id=%7b" + relatedObjects.First().Id.ToString() + "%7d&rof=false&pagetype=entityrecord");
                             OpenLink(url.AbsoluteUri);
                             return true;
                         }
@@ -1449,11 +1449,11 @@ namespace ExcelToDynamicsCRM
 
                 if (CurrentCorrespondance.ContainsKey(ColumnName))
                 {
-                    var currentcell = (AttributeMetadata)CurrentCorrespondance[ColumnName];
-                    var test = ethelp.getRelatedEntity(CurrentEntityMetaData, CellValue, ((AttributeMetadata)CurrentCorrespondance[ColumnName]).LogicalName);
-                    if (test.Count == 1)
+                    var currentAttributemetadata = (AttributeMetadata)CurrentCorrespondance[ColumnName];
+                    var records = ethelp.getRelatedEntity(CurrentEntityMetaData, CellValue, currentAttributemetadata.LogicalName);
+                    if (records.Count == 1)
                     {
-                        var url = new Uri(crmurl + "/main.aspx?etn=" + test.First().LogicalName + "&id=%7b" + test.First().Id.ToString() + "%7d&rof=false&pagetype=entityrecord");
+                        var url = new Uri(crmurl + "/main.aspx?etn=" + records.First().LogicalName + "&id=%7b" + records.First().Id.ToString() + "%7d&rof=false&pagetype=entityrecord");
                         OpenLink(url.AbsoluteUri);
                         return true;
                     }
@@ -1846,7 +1846,7 @@ namespace ExcelToDynamicsCRM
                     MessageBox.Show("Select only 1 Cell.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
-                var inbt = false;
+                var opened = false;
 
                 try
                 {
@@ -1856,7 +1856,7 @@ namespace ExcelToDynamicsCRM
                     if (url.Scheme == Uri.UriSchemeHttp || url.Scheme == Uri.UriSchemeHttps)
                     {
                         OpenLink(url.AbsoluteUri);
-                        inbt = true;
+                        opened = true;
                     }
                 }
                 catch
@@ -1865,10 +1865,10 @@ namespace ExcelToDynamicsCRM
 
                 try
                 {
-                    if (!inbt)
+                    if (!opened)
                     {
                         var currentpage = (TabPage)dataGridView1.Parent;
-                        inbt = OpenLinkofTheEntitie(currentpage.Text
+                        opened = OpenLinkofTheEntitie(currentpage.Text
                        , dataGridView1.Columns[dataGridView1.CurrentCell.ColumnIndex].Name
                        , dataGridView1.Rows[dataGridView1.CurrentCell.RowIndex].Cells[dataGridView1.CurrentCell.ColumnIndex].Value.ToString());
                     }
@@ -1878,10 +1878,10 @@ namespace ExcelToDynamicsCRM
                 }
                 try
                 {
-                    if (!inbt)
+                    if (!opened)
                     {
                         var currentpage = (TabPage)dataGridView1.Parent;
-                        inbt = OpenLinkofTheRelatedEntitie(currentpage.Text
+                        opened = OpenLinkofTheRelatedEntitie(currentpage.Text
                         , dataGridView1.Columns[dataGridView1.CurrentCell.ColumnIndex].Name
                         , dataGridView1.Rows[dataGridView1.CurrentCell.RowIndex].Cells[dataGridView1.CurrentCell.ColumnIndex].Value.ToString());
                     }
@@ -1890,7 +1890,7 @@ namespace ExcelToDynamicsCRM
                 {
                 }
 
-                if (!inbt)
+                if (!opened)
                 {
                     MessageBox.Show("No result for this cell. This option works only for the first column or a related object column.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
