@@ -39,7 +39,7 @@ namespace ExcelToDynamicsCRM
         //CrmHelpers
         private LabelHelper lbhelp;
         private EntityHelper ethelp;
-        private int _defaultLanguage = (int)1033;
+        private int _defaultLanguage = 1033;
 
         private string crmurl;
 
@@ -374,9 +374,8 @@ namespace ExcelToDynamicsCRM
                 // Add ro tabpage
                 newTabPage.Controls.Add(dataGridView);
                 var tabsize = dataGridView.Size;
-                var parentsize = (dataGridView.Parent).Size;
-                tabsize.Width = (int)parentsize.Width;
-                tabsize.Height = (int)dataGridView.Parent.Size.Height;
+                tabsize.Width = dataGridView.Parent.Size.Width;
+                tabsize.Height = dataGridView.Parent.Size.Height;
                 dataGridView.Size = tabsize;
 
             }
@@ -747,7 +746,7 @@ namespace ExcelToDynamicsCRM
         /// <param name="CurrentdataGridView">The current datagridview object</param>
         private ExcelWorksheet BackupDataGrid(string CurrentEntitieName, DataGridView CurrentdataGridView)
         {
-            ExcelPackage newpckbackup = new ExcelPackage(); ;
+            ExcelPackage newpckbackup = new ExcelPackage();
             ExcelWorksheet newworksheet = null;
 
             // Test if Entitie Name is up to date
@@ -794,7 +793,7 @@ namespace ExcelToDynamicsCRM
                 var dtbackup = new DataTable();
                 // Column 0 always holds the record id. The field columns follow in grid order,
                 // which the row-filling loop relies on through indexcolumn.
-                dtbackup.Columns.Add(CurrentEntityMetaData.PrimaryIdAttribute, new Guid().GetType());
+                dtbackup.Columns.Add(CurrentEntityMetaData.PrimaryIdAttribute, typeof(Guid));
 
                 //Create Column
                 var currentAttributemetadatahash = new Hashtable();
@@ -809,48 +808,45 @@ namespace ExcelToDynamicsCRM
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Owner ||
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.PartyList)
                         {
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, new Guid().GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, typeof(Guid));
                         }
                         // Export Picklist as value
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Picklist ||
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Boolean)
                         {
-                            var test = "";
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, test.GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, typeof(string));
                         }
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.DateTime)
                         {
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, new DateTime().GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, typeof(DateTime));
                         }
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Money ||
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Decimal)
                         {
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, new Decimal(0).GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, typeof(Decimal));
                         }
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Double)
                         {
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, (0.00).GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, typeof(Double));
                         }
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Integer ||
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.BigInt)
                         {
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, ((Int64)0).GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, typeof(Int64));
                         }
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.String ||
                             currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Memo)
                         {
-                            var test = "";
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, test.GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, typeof(string));
                         }
                         // Export Status as value
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Status)
                         {
-                            var test = "";
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, test.GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, typeof(string));
                         }
                         if (currentAttributemetadata.AttributeType == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Uniqueidentifier)
                         {
-                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, new Guid().GetType());
+                            dtbackup.Columns.Add(((AttributeMetadata)CurrentCorrespondance[currentcolumn.Name]).LogicalName, typeof(Guid));
                         }
                     }
                 }
@@ -1662,7 +1658,7 @@ namespace ExcelToDynamicsCRM
         /// <param name="CurrentdataGridView">The current datagridview object</param>
         private ExcelWorksheet ExportDataGrid(string CurrentEntitieName, DataGridView CurrentdataGridView)
         {
-            ExcelPackage newpckbackup = new ExcelPackage(); ;
+            ExcelPackage newpckbackup = new ExcelPackage();
             ExcelWorksheet newworksheet = null;
 
             // An empty grid gives null, and the caller then adds no sheet.
@@ -1899,7 +1895,7 @@ namespace ExcelToDynamicsCRM
 
         private void dataGridView_CellRightClick(object sender, DataGridViewCellMouseEventArgs e)
         {
-            var dataGridView = (DataGridView)(sender as Control);
+            var dataGridView = (DataGridView)sender;
             // The right-clicked cell becomes current, so the context menu acts on it. A header
             // click gives index -1 and changes nothing.
             if (e.RowIndex >= 0 && e.ColumnIndex >= 0)
@@ -1921,7 +1917,7 @@ namespace ExcelToDynamicsCRM
         }
         private void dataGridView_CellContentClick(object sender, DataGridViewCellEventArgs e)
         {
-            var dataGridView = (DataGridView)(sender as Control);
+            var dataGridView = (DataGridView)sender;
             try
             {
                 var url = new Uri(dataGridView.Rows[e.RowIndex].Cells[e.ColumnIndex].Value.ToString());
