@@ -80,8 +80,7 @@ namespace ExcelToDynamicsCRM
 
                 tabControl.TabPages.Add(tp1);
 
-                DataGridView dataGridView = new DataGridView();                
-                dataGridView = new DataGridView();
+                DataGridView dataGridView = new DataGridView();
                 dataGridView.AllowUserToAddRows = false;
                 dataGridView.AllowDrop = false;
                 dataGridView.AllowUserToDeleteRows = false;
@@ -113,7 +112,7 @@ namespace ExcelToDynamicsCRM
                     {
                         dataGridView.Columns.Add("value", "Value");
                         PicklistAttributeMetadata pl = ethelp.GetPicklistofField(emd.LogicalName, ((Microsoft.Xrm.Sdk.Metadata.AttributeMetadata)Htb_EntityColumns_metadata[CurrentCell.OwningColumn.Name]).LogicalName);
-                        foreach (OptionMetadata om in ((EnumAttributeMetadata)pl).OptionSet.Options)
+                        foreach (OptionMetadata om in pl.OptionSet.Options)
                         {
                             // Each option is shown by its label in the user's language, so that
                             // label, not the option's numeric value, is what goes back into the
@@ -136,7 +135,7 @@ namespace ExcelToDynamicsCRM
                             {
                                 dataGridView.Columns.Add("value", "Value");
                                 Microsoft.Xrm.Sdk.Metadata.StatusAttributeMetadata sl = ethelp.GetStatustofField(emd.LogicalName, ((Microsoft.Xrm.Sdk.Metadata.AttributeMetadata)Htb_EntityColumns_metadata[CurrentCell.OwningColumn.Name]).LogicalName);
-                                foreach (OptionMetadata om in ((EnumAttributeMetadata)sl).OptionSet.Options)
+                                foreach (OptionMetadata om in sl.OptionSet.Options)
                                 {
                                     dataGridView.Rows.Add(new object[] { om.Label.UserLocalizedLabel.Label });
                                 }
@@ -168,12 +167,12 @@ namespace ExcelToDynamicsCRM
                                           object[] objVal = new object[6];
                                           foreach (Entity e in entity)
                                           {
-                                              Microsoft.Xrm.Sdk.Metadata.EntityMetadata emdd = ethelp.GetEntityByLogicalName(e.LogicalName);
+                                              Microsoft.Xrm.Sdk.Metadata.EntityMetadata recordMetadata = ethelp.GetEntityByLogicalName(e.LogicalName);
 
                                               // Column 0 must stay the primary id, because the
                                               // write-back handlers always read Cells[0].
-                                              objVal[0] = EntityExtensions.GetAttributeValue(e, emdd.PrimaryIdAttribute);
-                                              objVal[1] = EntityExtensions.GetAttributeValue(e, emdd.PrimaryNameAttribute);
+                                              objVal[0] = e.GetAttributeValue(recordMetadata.PrimaryIdAttribute);
+                                              objVal[1] = e.GetAttributeValue(recordMetadata.PrimaryNameAttribute);
                                               objVal[2] = e.LogicalName;
 
                                               // Records without a statecode attribute get no state
@@ -183,10 +182,10 @@ namespace ExcelToDynamicsCRM
                                                   objVal[3] = lbhelp.GetValueofStateInDefaultLanguage(e.LogicalName, "statecode", e.GetAttributeValue<OptionSetValue>("statecode").Value);
                                               else
                                                   objVal[3] = null;
-                                              objVal[4] = EntityExtensions.GetAttributeValue(e, "createdon");
+                                              objVal[4] = e.GetAttributeValue("createdon");
 
                                               //Add row with crm link for open form
-                                              System.Uri uri = new System.Uri(crmurl+"/main.aspx?etn=" + e.LogicalName + "&id=%7b" + EntityExtensions.GetAttributeValue(e, emdd.PrimaryIdAttribute) + "%7d&rof=false&pagetype=entityrecord");
+                                              System.Uri uri = new System.Uri(crmurl+"/main.aspx?etn=" + e.LogicalName + "&id=%7b" + e.GetAttributeValue(recordMetadata.PrimaryIdAttribute) + "%7d&rof=false&pagetype=entityrecord");
                                               // The link opens the record form in the CRM web
                                               // client; %7b and %7d are the URL-encoded braces
                                               // around the record id.
@@ -213,7 +212,6 @@ namespace ExcelToDynamicsCRM
 
         private void dataGridView_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
         {
-            DataGridView dgv = sender as DataGridView;
             foreach (TabPage tp in tabControl.TabPages)
             {
                 foreach (DataGridView dt in tp.Controls.OfType<DataGridView>())
