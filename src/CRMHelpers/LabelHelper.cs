@@ -81,11 +81,9 @@ namespace CRMHelpers
 
         protected string LabelToString(Label l)
         {
-            string str = "";
             // LabelTranslate makes sure an entry for the current language exists first, so
             // FirstOrDefault here finds it and does not return null.
-            str = LabelTranslate(l.LocalizedLabels).FirstOrDefault(c => c.LanguageCode == CurrentLanguageCode).Label;
-            return (str);
+            return LabelTranslate(l.LocalizedLabels).FirstOrDefault(c => c.LanguageCode == CurrentLanguageCode).Label;
         }
         protected LocalizedLabelCollection LabelTranslate(LocalizedLabelCollection listelabel)
         {
@@ -254,8 +252,8 @@ namespace CRMHelpers
                 EntityLogicalName = entityLogicalname,
                 LogicalName = fieldName
             });
-            StateAttributeMetadata picklistMetadata = (StateAttributeMetadata)attributeResponse.AttributeMetadata;
-            return GetValueofOption(picklistMetadata.OptionSet.Options, value);
+            StateAttributeMetadata stateMetadata = (StateAttributeMetadata)attributeResponse.AttributeMetadata;
+            return GetValueofOption(stateMetadata.OptionSet.Options, value);
         }
 
         public string GetValueofStateInDefaultLanguage(string entityLogicalname, string fieldName, int value)
@@ -265,8 +263,8 @@ namespace CRMHelpers
                 EntityLogicalName = entityLogicalname,
                 LogicalName = fieldName
             });
-            StateAttributeMetadata picklistMetadata = (StateAttributeMetadata)attributeResponse.AttributeMetadata;
-            return GetValueofOptionInDefaultlanguage(picklistMetadata.OptionSet.Options, value);
+            StateAttributeMetadata stateMetadata = (StateAttributeMetadata)attributeResponse.AttributeMetadata;
+            return GetValueofOptionInDefaultlanguage(stateMetadata.OptionSet.Options, value);
         }
 
         public string GetValueofStatusInDefaultLanguage(string entityLogicalname, string fieldName, int value)
@@ -276,8 +274,8 @@ namespace CRMHelpers
                 EntityLogicalName = entityLogicalname,
                 LogicalName = fieldName
             });
-            StatusAttributeMetadata picklistMetadata = (StatusAttributeMetadata)attributeResponse.AttributeMetadata;
-            return GetValueofOptionInDefaultlanguage(picklistMetadata.OptionSet.Options, value);
+            StatusAttributeMetadata statusMetadata = (StatusAttributeMetadata)attributeResponse.AttributeMetadata;
+            return GetValueofOptionInDefaultlanguage(statusMetadata.OptionSet.Options, value);
         }
 
         public string GetStringValueofOptionorPicklistInDefaultLanguage(string entityLogicalname, string fieldName,
